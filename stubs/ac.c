@@ -30,11 +30,9 @@ static struct server *servers[MAX_SERVERS];
 static msg_callback on_msg;
 static evt_callback on_evt;
 
-static void copy(char *out, const char *text, size_t len)
+static void copy(char *out, const char *text)
 {
-    if (len > AC_BUFFER_SIZE - 1) len = AC_BUFFER_SIZE - 1;
-    memcpy(out, text, len);
-    out[len] = 0;
+    snprintf(out, AC_BUFFER_SIZE, "%s", text);
 }
 
 static int resolve(const char *host, int port, struct sockaddr_in *addr)
@@ -98,7 +96,7 @@ int ac_init_client(const char *host, int port, int timeout, int dsec, int dcount
     struct sockaddr_in addr;
     if (!resolve(host, port, &addr)) return 0;
     pthread_mutex_lock(&client_lock);
-    copy(dest_host, host, strlen(host));
+    copy(dest_host, host);
     dest_port = port;
     timeout_ms = timeout;
     retry_sec = dsec;
@@ -110,13 +108,13 @@ int ac_init_client(const char *host, int port, int timeout, int dsec, int dcount
     return 1;
 }
 
-void ac_setDestHost(const char *host) { copy(dest_host, host, strlen(host)); }
+void ac_setDestHost(const char *host) { copy(dest_host, host); }
 void ac_setDestPort(int port) { dest_port = port; }
-void ac_setSrcHost(const char *host) { copy(src_host, host, strlen(host)); }
+void ac_setSrcHost(const char *host) { copy(src_host, host); }
 void ac_setSrcPort(int port) { src_port = port; }
 void ac_setTimeout(int ms) { timeout_ms = ms; }
-void ac_getDestHost(char *host) { copy(host, dest_host, strlen(dest_host)); }
-void ac_getSrcHost(char *host) { copy(host, src_host, strlen(src_host)); }
+void ac_getDestHost(char *host) { copy(host, dest_host); }
+void ac_getSrcHost(char *host) { copy(host, src_host); }
 int ac_getDestPort(void) { return dest_port; }
 int ac_getSrcPort(void) { return src_port; }
 
@@ -169,7 +167,7 @@ int ac_init_server(const char *host, int port)
     pthread_mutex_lock(&server_lock);
     if (server_count < MAX_SERVERS && resolve(host, port, &addr) && (made->fd = socket(AF_INET, SOCK_DGRAM, 0)) >= 0) {
         if (!bind(made->fd, (struct sockaddr *)&addr, sizeof addr) && !pthread_create(&made->thread, NULL, serve, made)) {
-            copy(made->host, host, strlen(host));
+            copy(made->host, host);
             made->port = port;
             servers[server_count++] = made;
             ok = 1;
@@ -237,7 +235,7 @@ int ac_get_title(unsigned index, char *buffer)
     if (found) {
         const char *title = pl_text;
         for (unsigned i = 0; i < index; i++) title = strchr(title, '\n') + 1;
-        copy(buffer, title, strcspn(title, "\n"));
+        snprintf(buffer, AC_BUFFER_SIZE, "%.*s", (int)strcspn(title, "\n"), title);
     }
     pthread_mutex_unlock(&client_lock);
     return found;
