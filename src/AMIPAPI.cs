@@ -516,7 +516,14 @@ namespace RalteNex.AMIP.ClientWrapper
                 // set (0x300). In that branch subscribers are not notified at all.
                 if ((evtFlags & Constants.EventFlags.PlaylistChange) == Constants.EventFlags.PlaylistChange)
                 {
-                    Exec("reindexq");
+                    try
+                    {
+                        Exec("reindexq");
+                    }
+                    catch (AMIPAPIException)
+                    {
+                        // No exception may escape a native callback; the playlist is still marked stale below.
+                    }
                     // Marks the playlist stale so GetTitle refuses until the next PlaylistReady
                     // retrieves it.
                     _playlistRetrieved = false;
@@ -528,13 +535,18 @@ namespace RalteNex.AMIP.ClientWrapper
                     {
                         GetPlaylist();
                     }
+                    catch (AMIPAPIException)
+                    {
+                        return;
+                    }
                     finally
                     {
                         _playlistMutex.ReleaseMutex();
                     }
 
                     // Subscribers hear about PlaylistReady only after GetPlaylist has succeeded.
-                    // If it throws, the mutex is still released but EventReceived is not raised.
+                    // If it fails, the mutex is still released, the playlist stays unretrieved and
+                    // EventReceived is not raised.
                     if (EventReceived != null)
                         EventReceived(evtFlags);
                 }

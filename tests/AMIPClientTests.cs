@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -206,6 +207,18 @@ namespace RalteNex.AMIP.ClientWrapper.Tests
                 }
                 Assert.Equal((uint)Titles.Length + 1, client.PlaylistSize);
                 Assert.Equal("New title", client.GetTitle((uint)Titles.Length));
+
+                // Another controller changes the playlist while this client's player can't be reached.
+                client.Timeout = 200;
+                client.DestinationPort = FreePort();
+                using (Received received = new Received())
+                using (UdpClient other = new UdpClient())
+                {
+                    foreach (string request in new[] { "1 EXEC add Last title", "2 EXEC reindexq", "3 EXEC play" })
+                        other.Send(Encoding.UTF8.GetBytes(request), new IPEndPoint(IPAddress.Loopback, _port));
+                    Assert.True(WaitFor(received.Events, Constants.EventFlags.Play));
+                }
+                Assert.False(client.PlaylistRetrieved);
             }
         }
 
